@@ -3,9 +3,12 @@
  * shared resolver, so every message body on that endpoint is typed through it. The call takes
  * effect only if it is made before that endpoint's channel is opened.
  */
+using System;
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using System.Xml;
 using BraroTec.ProcessingService.TaskDefinitions.DataStructures;
 using BraroTec.ProcessingService.TaskDefinitions.Utils;
 
@@ -23,17 +26,40 @@ namespace BraroTec.ProcessingService.Service
                     operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
                     as DataContractSerializerOperationBehavior;
 
-                // An operation without this behavior gets a new one, so no operation keeps the
+                // The behavior found, or none, is replaced by one whose serializers are given the
+                // resolver (Mono's own behavior leaves it out), so no operation keeps the
                 // serializer's default type resolution.
-                if (dataContractBehavior == null)
+                if (!(dataContractBehavior is ResolvingOperationBehavior))
                 {
-                    dataContractBehavior = new DataContractSerializerOperationBehavior(operation);
+                    operation.Behaviors.Remove<DataContractSerializerOperationBehavior>();
+                    dataContractBehavior = new ResolvingOperationBehavior(operation,
+                        dataContractBehavior?.DataContractFormatAttribute ?? new DataContractFormatAttribute());
                     operation.Behaviors.Add(dataContractBehavior);
                 }
 
                 // All operations share the same resolver object, so types registered with it later
                 // are also seen by these operations.
                 dataContractBehavior.DataContractResolver = dataContractResolver;
+            }
+        }
+
+        private class ResolvingOperationBehavior : DataContractSerializerOperationBehavior
+        {
+            public ResolvingOperationBehavior(OperationDescription operation, DataContractFormatAttribute formatAttribute)
+                : base(operation, formatAttribute)
+            {
+            }
+
+            public override XmlObjectSerializer CreateSerializer(Type type, string name, string ns, IList<Type> knownTypes)
+            {
+                return new DataContractSerializer(type, name, ns, knownTypes, this.MaxItemsInObjectGraph,
+                    this.IgnoreExtensionDataObject, false, this.DataContractSurrogate, this.DataContractResolver);
+            }
+
+            public override XmlObjectSerializer CreateSerializer(Type type, XmlDictionaryString name, XmlDictionaryString ns, IList<Type> knownTypes)
+            {
+                return new DataContractSerializer(type, name, ns, knownTypes, this.MaxItemsInObjectGraph,
+                    this.IgnoreExtensionDataObject, false, this.DataContractSurrogate, this.DataContractResolver);
             }
         }
     }

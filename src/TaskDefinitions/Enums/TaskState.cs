@@ -1,0 +1,13 @@
+/*
+ * The state of a task in the processing service.
+ */
+namespace BraroTec.ProcessingService.TaskDefinitions.Enums
+{
+    public enum TaskState
+    {
+        Queued,
+        Running,
+        Completed,
+        Aborted
+    }
+}

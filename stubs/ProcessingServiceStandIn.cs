@@ -209,9 +209,14 @@ namespace BraroTec.ProcessingService.StandIn
             }
         }
 
+        /// <summary>
+        /// What IsAvailable answers: false plays a service that is up but takes no work.
+        /// </summary>
+        public bool Available { get; set; } = true;
+
         public bool IsAvailable()
         {
-            return true;
+            return this.Available;
         }
 
         private void RunTasks()

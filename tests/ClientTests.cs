@@ -218,6 +218,35 @@ namespace BraroTec.ProcessingService.Tests
         }
     }
 
+    public class UnavailableServiceTests
+    {
+        [Fact]
+        public void CallsFailWhileTheServiceSaysItIsUnavailableAndGoOnOnceItIsBack()
+        {
+            ProcessingServiceStandIn service = new ProcessingServiceStandIn(TimeSpan.FromMilliseconds(10)) { Available = false };
+            ServiceHost host = OneAtATime(() => ProcessingServiceStandIn.Open(service, 18736));
+            ProcessingServiceClient client = OneAtATime(() => new ProcessingServiceClient(ConfigurationPath, null, 18736));
+            List<AvailabilityState> states = new List<AvailabilityState>();
+            client.AvailabilityChanged += (sender, e) => states.Add(e.State);
+            try
+            {
+                WaitUntil(() => !client.IsAvailable());
+                Thread.Sleep(4500); // Two more passes of the watchdog.
+                Assert.Throws<CommunicationException>(() => client.GetAllTasksInQueue());
+                Assert.Equal(new List<AvailabilityState> { AvailabilityState.Unavailable }, states);
+
+                service.Available = true;
+                WaitUntil(() => client.IsAvailable());
+                Assert.Empty(client.GetAllTasksInQueue());
+            }
+            finally
+            {
+                client.Dispose();
+                host.Abort();
+            }
+        }
+    }
+
     public class DisposeTests
     {
         [Fact]

@@ -421,7 +421,7 @@ namespace BraroTec.ProcessingService.Service.Proxy
                 }
                 else
                 {
-                    this.OnStateChanged(AvailabilityState.Available);
+                    this.OnStateChanged();
                 }
             }
             catch (Exception)
@@ -785,6 +785,7 @@ namespace BraroTec.ProcessingService.Service.Proxy
             {
                 this.exitEvent?.Set();
                 this.watchdogThread?.Join();
+                this.exitEvent?.Dispose();
 
                 lock (this.channelLock)
                 {

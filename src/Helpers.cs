@@ -23,8 +23,7 @@ namespace BraroTec.ProcessingService.Service
             foreach (OperationDescription operation in contract.Operations)
             {
                 DataContractSerializerOperationBehavior dataContractBehavior =
-                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                    as DataContractSerializerOperationBehavior;
+                    operation.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
                 // The behavior found, or none, is replaced by one whose serializers are given the
                 // resolver (Mono's own behavior leaves it out), so no operation keeps the

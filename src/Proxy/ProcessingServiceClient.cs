@@ -22,7 +22,7 @@ namespace BraroTec.ProcessingService.Service.Proxy
     {
         private static readonly TimeSpan TimeoutIncrease4Debug = new TimeSpan(0, 30, 0);
         private static readonly TimeSpan ExitEventCheckTimeout = new TimeSpan(0, 0, 2);
-        private static readonly TimeSpan WaitTimeBeforeMakingNextTestingCall = TimeSpan.FromMinutes(value: 3);
+        private static readonly TimeSpan WaitTimeBeforeMakingNextTestingCall = TimeSpan.FromMinutes(3);
 
         /// <summary>
         ///     Watchdog thread is being used to monitor the connection and reconnect when needed.
@@ -129,7 +129,7 @@ namespace BraroTec.ProcessingService.Service.Proxy
             // Start the usage loop
             this.watchdogThread = new Thread(this.ConnectionWatchdog)
             {
-                Name = $"WatchdogThread",
+                Name = "WatchdogThread",
                 Priority = ThreadPriority.BelowNormal,
                 IsBackground = true
             };
@@ -383,11 +383,10 @@ namespace BraroTec.ProcessingService.Service.Proxy
         /// </summary>
         private void ConnectionWatchdog()
         {
-            int checkPollHelper = Convert.ToInt32(ExitEventCheckTimeout.TotalMilliseconds);
             while (true)
             {
                 // Wait for the move - either to shut down the connection or test the connection.
-                bool stop = this.exitEvent.WaitOne(checkPollHelper);
+                bool stop = this.exitEvent.WaitOne(ExitEventCheckTimeout);
                 if (stop)
                 {
                     break;

@@ -18,9 +18,9 @@ namespace BraroTec.ProcessingService.Service.FaultContracts
         /// <summary>
         ///     Initializes a new instance of the <see cref="TasksNotFoundFaultContract"/> class.
         /// </summary>
-        public TasksNotFoundFaultContract(int[] taskId)
+        public TasksNotFoundFaultContract(int[] missingTaskIds)
         {
-            this.MissingTaskIds = taskId;
+            this.MissingTaskIds = missingTaskIds;
         }
 
         /// <summary>

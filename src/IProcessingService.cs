@@ -49,7 +49,7 @@ namespace BraroTec.ProcessingService.Service
         List<int> GetAllTasksInQueue();
 
         /// <summary>
-        ///     Retrieves all the tasks that are currently being execext by their id.
+        ///     Retrieves all the tasks that are currently being executed by their id.
         /// </summary>
         [OperationContract]
         List<int> GetAllRunningTasks();
@@ -135,7 +135,7 @@ namespace BraroTec.ProcessingService.Service
         /// <param name="taskParametersNames">The task parameters names.</param>
         /// <param name="values">The values.</param>
         /// <returns>
-        ///     The <see cref="Dictionary{TValue, TValue}" />.
+        ///     The <see cref="Dictionary{TKey, TValue}" />.
         /// </returns>
         [OperationContract]
         Dictionary<int, bool> UpdateAllTasksForApplicationIdTag(string applicationId, string tag, List<string> taskParametersNames, Dictionary<string, object> values);
